@@ -1,0 +1,14 @@
+/*
+ * Listener states numbered from 0 in declared order, so Closed, being 0, is the default value.
+ */
+namespace Quatevia.Network
+{
+	public enum NetworkListenerState
+	{
+		Closed,
+		Connecting,
+		Listening,
+		Closing,
+		Crashed
+	}
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Runtime.Serialization;
+using System.Runtime.CompilerServices;
+namespace Quatevia.Network
+{
+    [Serializable]
+    public class NetworkMessageDialogBegin : NetworkMessage
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override void CreateFields()
+        {
+            Fields.Add(new NetworkMessageField("DialogType", null));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageDialogBegin(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+
+        public int DialogType
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return (int)FieldByName("DialogType").Value;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                FieldByName("DialogType").Value = value;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override string ToString()
+        {
+            string res = base.ToString() + ":";
+            switch (DialogType)
+            {
+                case 1:
+                    res += "TransactionClient2Server";
+                    break;
+                case 3:
+                    res += "TransactionClient2Server2Client";
+                    break;
+                case 2:
+                    res += "TransactionServer2Client";
+                    break;
+                case 5:
+                    res += "TransactionServer2Client2Server";
+                    break;
+                case 4:
+                    res += "TransactionType4";
+                    break;
+                default:
+                    res += "InvalidTransaction";
+                    break;
+            }
+            return res;
+        }
+    }
+
+    [Serializable]
+    public class NetworkMessageDialogAbort : NetworkMessage
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override void CreateFields()
+        {
+            Fields.Add(new NetworkMessageField("DialogException", null));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageDialogAbort(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+
+
+        public Exception DialogException
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return (Exception)FieldByName("DialogException").Value;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                FieldByName("DialogException").Value = value;
+            }
+        }
+    }
+}

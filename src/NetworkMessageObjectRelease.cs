@@ -1,0 +1,35 @@
+using System;
+using System.Runtime.Serialization;
+using System.Runtime.CompilerServices;
+namespace Quatevia.Network
+{
+    [Serializable]
+    public class NetworkMessageObjectRelease : NetworkMessage
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected override void CreateFields()
+        {
+            Fields.Add(new NetworkMessageField("ObjectId", null));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageObjectRelease(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+
+        public int ObjectId
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return (int)FieldByName("ObjectId").Value;
+            }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                FieldByName("ObjectId").Value = value;
+            }
+        }
+    }
+}
