@@ -109,7 +109,7 @@ namespace Quatevia.Network
         public NetworkConnection Connect(string _ipAdress, int _port)
         {
 
-            if (state == NetworkListenerState.Off)
+            if (state == NetworkListenerState.Closed)
                 throw new NetworkException("Impossible de se connecter à un hôte distant si aucun client n'est Exécuté");
 
             NetworkConnection c = InternalConnect(_ipAdress, _port);

@@ -18,6 +18,13 @@ namespace Quatevia.Network
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageDialogBegin(int _dialogType)
+            : base("NetworkMessageDialogBegin", Messages.Network.NetworkMessageDialogBeginDescription)
+        {
+            DialogType = _dialogType;
+        }
+
         public int DialogType
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -74,6 +81,13 @@ namespace Quatevia.Network
         public NetworkMessageDialogAbort(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageDialogAbort(Exception _dialogException)
+            : base("NetworkMessageDialogAbort", Messages.Network.NetworkMessageDialogAbortDescription)
+        {
+            DialogException = _dialogException;
         }
 
 

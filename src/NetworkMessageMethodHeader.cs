@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.CompilerServices;
 
@@ -20,6 +21,16 @@ namespace Quatevia.Network
         public NetworkMessageMethodHeader(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageMethodHeader(int _objectId, MethodInfo _methodInfo)
+            : base("NetworkMessageMethodHeader", Messages.Network.NetworkMessageMethodHeaderDescription)
+        {
+            ObjectId = _objectId;
+            MethodName = _methodInfo.Name;
+            ReturnedType = _methodInfo.ReturnType;
+            ParametersTypes = new NetworkMessageMethodParametersTypes(Array.ConvertAll(_methodInfo.GetParameters(), p => p.ParameterType));
         }
 
         public int ObjectId

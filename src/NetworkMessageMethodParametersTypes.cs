@@ -19,6 +19,22 @@ namespace Quatevia.Network
         {
         }
 
+        /// <summary>
+        /// Writes each type under "Parameter" and its index, the names ParameterType reads; a null
+        /// array means no parameters.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageMethodParametersTypes(Type[] _parametersTypes)
+            : base("NetworkMessageMethodParametersTypes", Messages.Network.NetworkMessageMethodParamsDescDescription)
+        {
+            if (_parametersTypes != null)
+            {
+                for (int i = 0; i < _parametersTypes.Length; i++)
+                    Fields.Add(new NetworkMessageField("Parameter" + i.ToString(), _parametersTypes[i]));
+                ParametersCount = _parametersTypes.Length;
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Type ParameterType(int _index)
         {

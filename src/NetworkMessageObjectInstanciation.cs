@@ -19,6 +19,15 @@ namespace Quatevia.Network
             : base(info, context)
         {
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageObjectInstanciation(string _typeName, Type[] _constructorParametersTypes)
+            : base("NetworkMessageObjectInstanciation", Messages.Network.NetworkMessageObjectInstanciationDescription)
+        {
+            TypeName = _typeName;
+            ConstructorParametersTypes = new NetworkMessageMethodParametersTypes(_constructorParametersTypes);
+        }
+
         public string TypeName
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

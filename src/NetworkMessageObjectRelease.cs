@@ -18,6 +18,13 @@ namespace Quatevia.Network
         {
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NetworkMessageObjectRelease(int _objectId)
+            : base("NetworkMessageObjectRelease", Messages.Network.NetworkMessageObjectReleaseDescription)
+        {
+            ObjectId = _objectId;
+        }
+
         public int ObjectId
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

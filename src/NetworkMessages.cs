@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.Serialization;
 using Quatevia.Tools;
 
@@ -13,6 +14,11 @@ namespace Quatevia.Network
 		}
 		public NetworkMessageConnectionAbort(SerializationInfo info, StreamingContext context) : base( info,context)
 		{
+		}
+		public NetworkMessageConnectionAbort(Exception _exception)
+			: base("NetworkMessageConnectionAbort", Messages.Network.NetworkMessageConnectionAbortDescription)
+		{
+			Exception = _exception;
 		}
 
 		public Exception Exception
@@ -30,6 +36,11 @@ namespace Quatevia.Network
 			Fields.Add(new NetworkMessageField("dialogResult", null));
 		}
 		public NetworkMessageDialogEnd(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageDialogEnd(object _dialogResult)
+			: base("NetworkMessageDialogEnd", Messages.Network.NetworkMessageDialogEndDescription)
+		{
+			DialogResult = _dialogResult;
+		}
 		public object DialogResult
 		{
 			get { return FieldByName("dialogResult").Value; ; }
@@ -47,6 +58,13 @@ namespace Quatevia.Network
 			Fields.Add(new NetworkMessageField("objectId", null));
 		}
 		public NetworkMessagePropertyHeader(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessagePropertyHeader(int _objectId, PropertyInfo _propertyInfo)
+			: base("NetworkMessagePropertyHeader", Messages.Network.NetworkMessagePropertyHeaderDescription)
+		{
+			ObjectId = _objectId;
+			PropertyType = _propertyInfo.PropertyType;
+			PropertyName = _propertyInfo.Name;
+		}
 		public int ObjectId
 		{
 			get { return (int)FieldByName("objectId").Value; }
@@ -72,6 +90,11 @@ namespace Quatevia.Network
 			Fields.Add(new NetworkMessageField("value", null));
 		}
 		public NetworkMessageValue(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageValue(object _value)
+			: base("NetworkMessageValue", Messages.Network.NetworkMessageValueDescription)
+		{
+			Value = _value;
+		}
 		public object Value
 		{
 			get { return FieldByName("value").Value; ; }
@@ -103,6 +126,12 @@ namespace Quatevia.Network
 			Fields.Add(new NetworkMessageField("isMessage", false));
 		}
 		public NetworkMessageFileSendBegin(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageFileSendBegin(string _sourceFilePath, bool _isMessage)
+			: base("NetworkMessageFileSendBegin", Messages.Network.NetworkMessageFileSendBeginDescription)
+		{
+			SourceFilePath = _sourceFilePath;
+			IsMessage = _isMessage;
+		}
 
 		public string SourceFilePath
 		{
@@ -123,6 +152,10 @@ namespace Quatevia.Network
 		{
 		}
 		public NetworkMessageFileSendEnd(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageFileSendEnd()
+			: base("NetworkMessageFileSendEnd", Messages.Network.NetworkMessageFileSendEndDescription)
+		{
+		}
 	}
 
 	[Serializable()]
@@ -134,6 +167,12 @@ namespace Quatevia.Network
 			Fields.Add(new NetworkMessageField("bufferLength", 0));
 		}
 		public NetworkMessageFileSend(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageFileSend(byte[] _buffer, int _bufferLength)
+			: base("NetworkMessageFileSend", Messages.Network.NetworkMessageFileSendDescription)
+		{
+			Buffer = _buffer;
+			BufferLength = _bufferLength;
+		}
 
 		public byte[] Buffer
 		{
@@ -156,6 +195,11 @@ namespace Quatevia.Network
 		}
 
 		public NetworkMessageCryptography(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageCryptography(string _cryptographyKey)
+			: base("NetworkMessageCryptography", Messages.Network.NetworkMessageCryptographyDescription)
+		{
+			CryptographyKey = _cryptographyKey;
+		}
 
 		public string CryptographyKey
 		{
@@ -190,6 +234,10 @@ namespace Quatevia.Network
 		{
 		}
 		public NetworkMessageConnectionAutorization(SerializationInfo info, StreamingContext context) : base(info, context) { }
+		public NetworkMessageConnectionAutorization()
+			: base("NetworkMessageConnectionAutorization", Messages.Network.NetworkMessageConnectionAutorizationDescription)
+		{
+		}
 	}
 
 	[Serializable()]

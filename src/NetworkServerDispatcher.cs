@@ -68,7 +68,7 @@ namespace Quatevia.Network
 					break;
 
 				default:
-					throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_DIALOG_TYPE_NOT_MANAGED, _dialogType));
+					throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherUnknownDialogType, _dialogType));
 			}
 
 			return dialog;
@@ -315,7 +315,7 @@ namespace Quatevia.Network
 
 			MethodInfo mi = FindMethod(_connectionId, _methodHeader);
 			if (mi == null)
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_NOTFOUND, _methodHeader.MethodName, _methodHeader.ObjectId));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherMethodNotFound, _methodHeader.MethodName, _methodHeader.ObjectId, o.GetType().Name));
 
 			object[] parameters = new object[_parametersValues.Count];
 
@@ -324,7 +324,7 @@ namespace Quatevia.Network
 			for (int iParam = 0; iParam < _methodHeader.ParametersTypes.ParametersCount; iParam++)
 			{
 				if (!_methodHeader.ParametersTypes.ParameterType(iParam).Equals(pi[iParam].ParameterType))
-					throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_PARAMETER_NOTFOUND, iParam, pi[iParam].Name, _methodHeader.MethodName, _methodHeader.ObjectId));
+					throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherBadTypeForParameterValue, iParam, pi[iParam].Name, _methodHeader.MethodName, _methodHeader.ObjectId));
 
 				parameters[iParam] = _parametersValues[iParam].Value;
 			}
@@ -349,14 +349,14 @@ namespace Quatevia.Network
 
 			PropertyInfo pi = FindProperty(_connectionId, _objectId, _propertyHeader);
 			if (pi == null)
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_NOTFOUND, _propertyHeader.PropertyName, _objectId, o.GetType().Name));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherPropertyNotFound, _propertyHeader.PropertyName, _objectId, o.GetType().Name));
 
 			if (pi.CanRead)
 			{
 				return new NetworkMessageValue( pi.GetValue(o, null) );
 			}
 			else
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_PROPERTY_NOTWRITABLE, _propertyHeader.PropertyName, _objectId));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherPropertyWriteOnly, _propertyHeader.PropertyName, _objectId));
 		}
 
 		/// <summary>
@@ -372,17 +372,17 @@ namespace Quatevia.Network
 
 			PropertyInfo pi = FindProperty(_connectionId, _objectId, _propertyHeader);
 			if (pi == null)
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_PROPERTY_NOTFOUND, _propertyHeader.PropertyName, _objectId, o.GetType().Name));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherPropertyNotFound, _propertyHeader.PropertyName, _objectId, o.GetType().Name));
 
 			if (pi.PropertyType.IsAssignableFrom(_propertyValue.Value.GetType()))
 			{
 				if (pi.CanWrite)
 					pi.SetValue(o, _propertyValue.Value, null);
 				else
-					throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_PROPERTY_NOTWRITABLE, _propertyHeader.PropertyName, _objectId));
+					throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherPropertyReadOnly, _propertyHeader.PropertyName, _objectId));
 			}
 			else
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_METHOD_PROPERTY_BADTYPE, _propertyValue.Value.ToString(), _propertyHeader.PropertyName, _objectId));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherBadTypeForPropertyValue, _propertyValue.Value.ToString(), _propertyHeader.PropertyName, _objectId));
 
 		}
 		#endregion Properties call use.
@@ -420,7 +420,7 @@ namespace Quatevia.Network
 			if (instance == null && type == null)
 			{
 				listener.AddEventToLog(new NetworkEvent(NetworkEventType.ObjectInstanciationRejected, listener.ConnectionById(_connectionId).RemoteIPAdress, NetworkMessageConst.EVENT_UNINSTANCIABLE_OBJECT + _objectInstanciation.TypeName, String.Empty));
-				throw new DispatcherException(String.Format(NetworkMessageConst.ERR_SERVER_INSTANCIABLE_TYPE_NOT_FOUND, _objectInstanciation.TypeName));
+				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherUninstanciableType, _objectInstanciation.TypeName));
 			}
 
 			if (instance == null)
@@ -481,12 +481,12 @@ namespace Quatevia.Network
 			if (o != null)
 			{
 				if (o.ConnectionId != 0 && o.ConnectionId != _connectionId)
-					throw new DispatcherException( String.Format(NetworkMessageConst.ERR_SERVER_UNSTANCIABLE_OBJECT_BAD_CONNECTION_ID, _objectId) );
+					throw new DispatcherException( String.Format(Messages.Dispatcher.DispatcherInstanciateObjectWrongConnection, _objectId) );
 
 				return o;
 			}
 
-			throw new DispatcherException( String.Format(NetworkMessageConst.ERR_SERVER_UNSTANCIABLE_OBJECT_ID, _objectId));
+			throw new DispatcherException( String.Format(Messages.Dispatcher.DispatcherInstanciatedObjetNotFound, _objectId));
 		}
 		#endregion Object instance management use.
 

@@ -96,7 +96,7 @@ namespace Quatevia.Network
                 {
                     // Any other message with no dialog to receive it gets an error sent back to
                     // the peer, and stays marked handled.
-                    Send(e.Connection.Id, new NetworkMessageValue(new DispatcherException(string.Format(NetworkErrorMsg.MESSAGE_RECEIVED_BUT_NO_DIALOG_RUN_FROM_CONNECTION_N0, e.Connection.Id))));
+                    Send(e.Connection.Id, new NetworkMessageValue(new DispatcherException(string.Format(Messages.Dispatcher.DispatcherNoOpenedDialog, e.Connection.Id))));
                     return;
                 }
                 else if (e.ReceivedData is NetworkMessageDialogEnd)
@@ -115,7 +115,7 @@ namespace Quatevia.Network
                 {
                     // Data that is not a NetworkMessage gets an error reply naming both its type
                     // and the expected base type, and is left unhandled.
-                    Send(e.Connection.Id, new NetworkMessageValue(new DispatcherException(String.Format(NetworkErrorMsg.MESSAGE_RECEIVED_OF_TYPE_D_IS_NOT_TYPE_BASE0, e.ReceivedData.GetType().FullName, typeof(NetworkMessage).FullName))));
+                    Send(e.Connection.Id, new NetworkMessageValue(new DispatcherException(String.Format(Messages.Dispatcher.DispatcherHandleMessagesOnly, e.ReceivedData.GetType().FullName, typeof(NetworkMessage).FullName))));
                     e.Handled = false;
                 }
             }
@@ -124,7 +124,7 @@ namespace Quatevia.Network
                 // Any failure while routing is wrapped with this dispatcher's type name. It aborts
                 // the dialog found earlier, or is logged against the remote address when there was
                 // none.
-                DispatcherException dialogException = new DispatcherException(string.Format(NetworkErrorMsg.DISPATCHER_C_0_RAISED_EXECPTION_1, GetType().Name, ex.Message), ex);
+                DispatcherException dialogException = new DispatcherException(string.Format(Messages.Dispatcher.DispatcherReceptionException, GetType().Name, ex.Message), ex);
                 if (dialog == null)
                 {
                     listener.AddEventToLog(new NetworkEvent(NetworkEventType.Exception, e.Connection.RemoteIPAdress, ex, ""));
@@ -178,15 +178,15 @@ namespace Quatevia.Network
             // closed, before any existing dialog is touched.
             NetworkConnection connection = listener.ConnectionById(_connectionId);
             if (connection == null)
-                throw new DispatcherException(string.Format(NetworkErrorMsg.CLIENT_CONNECTION_0_NOT_EXIST, _connectionId));
+                throw new DispatcherException(string.Format(Messages.Dispatcher.DispatcherDialogOnUnknownConnection, _connectionId));
             if (connection.State == NetworkConnectionState.Closed)
-                throw new DispatcherException(string.Format(NetworkErrorMsg.CLIENT_CONNECTION_0_NOT_OPENNED, _connectionId));
+                throw new DispatcherException(string.Format(Messages.Dispatcher.DispatcherDialogOnClosedConnection, _connectionId));
 
             // Keeps at most one begun dialog per connection by aborting the current one before its
             // replacement is created.
             NetworkDialog openedDialog = dialogs.Find(d => d.ConnectionId.Equals(_connectionId) && d.State == NetworkDialogState.Begun);
             if (openedDialog != null)
-                openedDialog.Abort(new DispatcherException(string.Format(NetworkErrorMsg.DIALOG_IS_ALREADY_OPENNED_FOR_CONNECTION_0, openedDialog.ConnectionId)), true);
+                openedDialog.Abort(new DispatcherException(string.Format(Messages.Dispatcher.DispatcherNewDialogOpened, openedDialog.ConnectionId)), true);
             return OpenDialog(CreateDialog(_connectionId, _dialogType));
         }
 
@@ -207,7 +207,7 @@ namespace Quatevia.Network
             // Does nothing when the connection has no begun dialog.
             NetworkDialog dialog = dialogs.Find(d => d.ConnectionId.Equals(_connectionId) && d.State == NetworkDialogState.Begun);
             if (dialog != null)
-                dialog.Abort(new DispatcherException(NetworkErrorMsg.CLIENT_CONNECTION_CLOSED), true);
+                dialog.Abort(new DispatcherException(Messages.Dispatcher.NetworkDialogAbortForConnectionClose), true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -219,7 +219,7 @@ namespace Quatevia.Network
             foreach (NetworkDialog dialog in dialogs)
             {
                 if (dialog.State == NetworkDialogState.Begun)
-                    dialog.Abort(new DispatcherException(NetworkErrorMsg.CLIENT_CONNECTION_CLOSED), true);
+                    dialog.Abort(new DispatcherException(Messages.Dispatcher.NetworkDialogAbortForConnectionClose), true);
             }
             dialogs.Clear();
         }
@@ -307,7 +307,7 @@ namespace Quatevia.Network
             // which also lets a client waiting in a DoEvents loop return.
             NetworkDialog openedDialog = OpenedDialogByConnectionId(e.Connection.Id);
             if (openedDialog != null)
-                openedDialog.Abort(new DispatcherException(string.Format(NetworkErrorMsg.CONNECTION_CLOSED_FOR_CONNECTION_0, e.Connection.Id)), true);
+                openedDialog.Abort(new DispatcherException(string.Format(Messages.Dispatcher.DispatcherConnectionClosed, e.Connection.Id)), true);
             if (ConnectionClosed != null)
                 ConnectionClosed(this, e);
         }

@@ -35,6 +35,13 @@ namespace Quatevia.Network
 		/// </summary>
 		public virtual void End(object _result, bool _isInitiator)
 		{
+			// The end notice goes out before the state changes, so a caller waiting on State
+			// cannot begin its next dialog before the peer has been told this one ended.
+			if (_isInitiator)
+			{
+				Send(new NetworkMessageDialogEnd(_result));
+			}
+
 			result = _result;
 			state = NetworkDialogState.Terminated;			
 
@@ -42,25 +49,13 @@ namespace Quatevia.Network
 			{
 				dispatcher.Dialogs.Remove(this);
 			}
-			
-			if (_isInitiator)
-			{
-				Send(new NetworkMessageDialogEnd(_result));
-			}
 		}
 
 		public void Abort(Exception ex, bool _isInitialor)
 		{
-			result = ex;
-			state = NetworkDialogState.TerminatedNotCompleted;
-
-			if (dispatcher.FreeClosedDialogs)
-			{
-				dispatcher.Dialogs.Remove(this);
-			}
-
 			// The abort notice goes out only if the connection still exists and is connected, so
-			// aborting after a close does not write to a dead connection.
+			// aborting after a close does not write to a dead connection. Like the end notice, it
+			// is sent before the state lets a waiting caller go on.
 			if (_isInitialor)
 			{
 				NetworkConnection c = dispatcher.Listener.ConnectionById(connectionId);
@@ -68,6 +63,14 @@ namespace Quatevia.Network
 				{
 					Send(new NetworkMessageDialogAbort(ex));
 				}
+			}
+
+			result = ex;
+			state = NetworkDialogState.TerminatedNotCompleted;
+
+			if (dispatcher.FreeClosedDialogs)
+			{
+				dispatcher.Dialogs.Remove(this);
 			}
 		}
 		

@@ -26,7 +26,7 @@ namespace Quatevia.Network
             public const string DispatcherPropertyNotFound = "La propriété {0} de l'objet n° {1} ({2}) n'a pas été trouvée";
             public const string DispatcherPropertyReadOnly = "La propriété {0} de l'objet n° {1} est en lecture seule et ne peut être assignée";
             public const string DispatcherPropertyWriteOnly = "La propriété {0} de l'objet n° {1} n'est pas accessible en écriture";
-            public const string DispatcherBadTypeForPropertyValue = "La valeur {0} à assigner à la propriété {1} de l'objet n°{3} n'est pas du bon type";
+            public const string DispatcherBadTypeForPropertyValue = "La valeur {0} à assigner à la propriété {1} de l'objet n°{2} n'est pas du bon type";
             public const string DispatcherUninstanciableType = "Le type {0} n'est pas instanciable sur le serveur";
             public const string DispatcherInstanciateObjectWrongConnection = "L'objet n°{0} ne peut pas être manipulé car il appartient à une autre connexion";
             /// <summary>
