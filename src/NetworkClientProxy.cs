@@ -278,7 +278,7 @@ namespace Quatevia.Network
                 else
                 {
                     // abort, invalid return type
-                    throw new Exception(String.Format("Invalid result type received. Expect {0} but get {1}.", resultType.Name, _expectedType.Name));
+                    throw new Exception(String.Format("Invalid result type received. Expect {0} but get {1}.", _expectedType.Name, resultType.Name));
                 }
             }
         }

@@ -415,6 +415,8 @@ namespace Quatevia.Network
 					else
 						instance = e.InstanciatedObject;
 				}
+				else
+					type = null;
 			}
 
 			if (instance == null && type == null)

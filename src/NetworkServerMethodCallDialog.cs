@@ -78,7 +78,10 @@ namespace Quatevia.Network
                         }
                         catch (DispatcherException _exception)
                         {
+                            // Aborted once: a second abort notice would end the client's next
+                            // dialog.
                             Abort(_exception, true);
+                            return;
                         }
 
                         if (methodInfo == null)

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Quatevia.Network;
+using Xunit;
+
+namespace Quatevia.Network.Tests
+{
+    public class TransportTests
+    {
+        static bool WaitFor(Func<bool> _condition)
+        {
+            for (int i = 0; i < 500 && !_condition(); i++)
+                Thread.Sleep(10);
+            return _condition();
+        }
+
+        [Fact]
+        public void FileArgumentArrivesAsALocalCopyDeletedOnClose()
+        {
+            string source = Path.GetTempFileName();
+            File.WriteAllText(source, "file content");
+            try
+            {
+                using (Loopback net = new Loopback(40141))
+                {
+                    int id = net.Connect();
+                    int objectId = net.Create(id);
+
+                    string[] answer = ((string)net.Call(id, objectId, "ReadFile", new FileInfo(source))).Split('|');
+
+                    Assert.Equal("file content", answer[1]);
+                    Assert.NotEqual(source, answer[0]);
+                    Assert.True(File.Exists(answer[0]));
+                    net.Client.Listener.CloseConnection(id);
+                    Assert.True(WaitFor(() => !File.Exists(answer[0])));
+                }
+            }
+            finally
+            {
+                File.Delete(source);
+            }
+        }
+
+        [Fact]
+        public void EncryptedConnectionStillCarriesCalls()
+        {
+            using (Loopback net = new Loopback(40142))
+            {
+                int id = net.Connect();
+                NetworkConnection connection = net.Client.Listener.ConnectionById(id);
+
+                connection.EncryptTransmission = true;
+
+                Assert.True(connection.EncryptTransmission);
+                Assert.True(WaitFor(() => net.Server.Listener.Connections[0].EncryptTransmission));
+                Assert.Equal(16, net.Call(id, net.Create(id), "Add", 4, 5, 7));
+            }
+        }
+
+        [Fact]
+        public void EventLogFlushesACsvFileWithItsHeader()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "network.csv");
+            using (Loopback net = new Loopback(40143))
+            {
+                NetworkEventLog log = new NetworkEventLog(path);
+                List<NetworkEventType> added = new List<NetworkEventType>();
+                log.EventAdded += (s, e) => added.Add(e.NetworkEvent.EventType);
+                net.Server.Listener.EventLog = log;
+
+                int id = net.Connect();
+                net.Call(id, net.Create(id), "Hello");
+                log.Flush();
+
+                string separator = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+                string[] lines = File.ReadAllLines(path);
+                Assert.Equal(string.Join(separator, "From", "Date", "Type", "Object", "Text"), lines[0]);
+                Assert.Equal(log.Events.Count + 1, lines.Length);
+                Assert.Contains(lines, l => l.Contains("Connection opened"));
+                Assert.Contains(lines, l => l.Contains("Instanciated object Calc"));
+                Assert.Contains(NetworkEventType.DataReceived, added);
+                Assert.Contains(NetworkEventType.DataSent, added);
+            }
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+
+        [Fact]
+        public void DispatcherRaisesItsEvents()
+        {
+            using (Loopback net = new Loopback(40144))
+            {
+                List<string> seen = new List<string>();
+                net.Server.ConnectionOpened += (s, e) => seen.Add("opened");
+                net.Server.ConnectionClosed += (s, e) => seen.Add("closed");
+                net.Server.DataSended += (s, e) => seen.Add("sended");
+                net.Server.ConnectionStateChanged += (s, e) => seen.Add("state");
+                net.Server.ListenerStateChanged += (s, e) => seen.Add("listener");
+                net.Server.DataReceived += (s, e) =>
+                {
+                    if (e.ReceivedData is NetworkMessageValue && "raw".Equals(((NetworkMessageValue)e.ReceivedData).Value))
+                    {
+                        seen.Add("raw");
+                        e.Handled = true;
+                    }
+                };
+
+                int id = net.Connect();
+                net.Client.Send(id, new NetworkMessageValue("raw"));
+                Assert.True(WaitFor(() => seen.Contains("raw")));
+                Assert.Equal("hello ", net.Call(id, net.Create(id), "Hello"));
+                net.Client.Listener.CloseConnection(id);
+                Assert.True(WaitFor(() => seen.Contains("closed")));
+                net.Server.Close();
+
+                Assert.Equal(new[] { "closed", "listener", "opened", "raw", "sended", "state" }, new SortedSet<string>(seen));
+            }
+        }
+    }
+}
