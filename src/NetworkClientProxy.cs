@@ -152,59 +152,9 @@ namespace Quatevia.Network
             if ((_callStackLevel >= 0) && (_callStackLevel < frames.Length))
             {
                 StackFrame callingFrame = frames[_callStackLevel];
-                MethodBase method = callingFrame.GetMethod();
 
                 // casting to method info
-                MethodInfo methodInfo = method as MethodInfo;
-
-                // With no usable remote state and no local object there is nothing to call, so
-                // this throws. If localObject exists, execution continues into the local branch.
-                if ((dispatcher == null) || (connectionId <= 0) || (objectId <= 0))
-                {
-                    // opps no dispacther, no connectionId and objectId, we are not in a correct state
-                    if (localObject == null)
-                    {
-                        throw new DispatcherException(String.Format("Connection lost with server and local object do not exist. Could not call {0}.",methodInfo.Name));
-                    }
-                }
-
-                if ((dispatcher != null) && (connectionId > 0) && (objectId > 0))
-                {
-                    // calling remote
-                    try
-                    {
-                        // Any exception from the dispatcher is returned as the result rather than
-                        // thrown, so the value has to go through HandleMethodCallResult for the
-                        // error to surface.
-                        return dispatcher.CallServerMethod(connectionId, objectId, methodInfo, _parametersValues);
-                    }
-                    catch (Exception ex)
-                    {
-                        return ex;
-                    }
-                }
-                else
-                {
-                    // calling locale
-                    methodInfo = localObject.GetType().GetMethod(method.Name);
-                    // The lookup matches only the calling method's name among the public methods
-                    // of the local object's type, so parameter types take no part in finding it.
-                    if (methodInfo == null)
-                    {
-                        throw new DispatcherException(String.Format("Could not find method {0}({1}) in local object.",method.Name,method.MemberType));
-                    }
-                    try
-                    {
-                        // An exception raised inside the local method comes back wrapped by
-                        // reflection in a TargetInvocationException. As on the remote path, it is
-                        // returned, not thrown.
-                        return methodInfo.Invoke(localObject, _parametersValues);
-                    }
-                    catch (Exception ex)
-                    {
-                        return ex;
-                    }
-                }
+                return this.CallMethod(callingFrame.GetMethod() as MethodInfo, _parametersValues);
             }
             else
             {
@@ -212,34 +162,140 @@ namespace Quatevia.Network
             }
         }
 
+        /// <summary>
+        /// Calls the method remotly if connected, otherwise the method of the same name on the local object.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private object CallMethod(MethodInfo methodInfo, object[] _parametersValues)
+        {
+            // With no usable remote state and no local object there is nothing to call, so
+            // this throws. If localObject exists, execution continues into the local branch.
+            if ((dispatcher == null) || (connectionId <= 0) || (objectId <= 0))
+            {
+                // opps no dispacther, no connectionId and objectId, we are not in a correct state
+                if (localObject == null)
+                {
+                    throw new DispatcherException(String.Format("Connection lost with server and local object do not exist. Could not call {0}.",methodInfo.Name));
+                }
+            }
+
+            if ((dispatcher != null) && (connectionId > 0) && (objectId > 0))
+            {
+                // calling remote
+                try
+                {
+                    // Any exception from the dispatcher is returned as the result rather than
+                    // thrown, so the value has to go through HandleMethodCallResult for the
+                    // error to surface.
+                    return dispatcher.CallServerMethod(connectionId, objectId, methodInfo, _parametersValues);
+                }
+                catch (Exception ex)
+                {
+                    return ex;
+                }
+            }
+            else
+            {
+                // calling locale
+                MethodInfo method = methodInfo;
+                methodInfo = localObject.GetType().GetMethod(method.Name);
+                // The lookup matches only the calling method's name among the public methods
+                // of the local object's type, so parameter types take no part in finding it.
+                if (methodInfo == null)
+                {
+                    throw new DispatcherException(String.Format("Could not find method {0}({1}) in local object.",method.Name,method.MemberType));
+                }
+                try
+                {
+                    // An exception raised inside the local method comes back wrapped by
+                    // reflection in a TargetInvocationException. As on the remote path, it is
+                    // returned, not thrown.
+                    return methodInfo.Invoke(localObject, _parametersValues);
+                }
+                catch (Exception ex)
+                {
+                    return ex;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Calls the method named _methodName that _type declares, with no argument, under the same rule.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected object CallMethod(Type _type, string _methodName)
         {
-            return null;
+            return this.CallMethod(_type.GetMethod(_methodName), null);
         }
 
         #region Fields - Properties getter/setter
 
+        /// <summary>
+        /// Sets the property whose accessor (set_X) calls this method; a failure is thrown.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void SetCurrentProperty(object _value)
         {
+            this.SetProperty(this.CallingProperty(), _value);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void SetProperty(Type _type, string _propertyName, object _value)
         {
+            this.SetProperty(_type.GetProperty(_propertyName), _value);
         }
 
+        /// <summary>
+        /// Reads the property whose accessor (get_X) calls this method; as with CallCurrentMethod,
+        /// a failure comes back as the result for HandleMethodCallResult.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected object GetCurrentProperty()
         {
-            return null;
+            return this.GetProperty(this.CallingProperty());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected object GetProperty(Type _type, string _propertyName)
         {
-            return null;
+            return this.GetProperty(_type.GetProperty(_propertyName));
+        }
+
+        /// <summary>
+        /// Frames 0, 1 and 2 are this method, GetCurrentProperty or SetCurrentProperty, and the
+        /// accessor that called it, whose name less its "get_" or "set_" prefix names the property.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private PropertyInfo CallingProperty()
+        {
+            MethodBase accessor = new StackTrace().GetFrame(2).GetMethod();
+            return accessor.DeclaringType.GetProperty(accessor.Name.Substring(4));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private object GetProperty(PropertyInfo _propertyInfo)
+        {
+            if ((dispatcher != null) && (connectionId > 0) && (objectId > 0))
+            {
+                try
+                {
+                    return dispatcher.GetServerProperty(connectionId, objectId, new NetworkMessagePropertyHeader(objectId, _propertyInfo));
+                }
+                catch (Exception ex)
+                {
+                    return ex;
+                }
+            }
+            return this.CallMethod(_propertyInfo.GetGetMethod(), null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SetProperty(PropertyInfo _propertyInfo, object _value)
+        {
+            if ((dispatcher != null) && (connectionId > 0) && (objectId > 0))
+                this.HandleMethodCallResult(dispatcher.SetServerProperty(connectionId, objectId, new NetworkMessagePropertyHeader(objectId, _propertyInfo), _value), null);
+            else
+                this.HandleMethodCallResult(this.CallMethod(_propertyInfo.GetSetMethod(), new object[] { _value }), null);
         }
         #endregion
 

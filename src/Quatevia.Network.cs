@@ -380,44 +380,49 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object CallServerMethod(int _connectionId, int _objectId, MethodInfo _methodInfo, object[] _parametersValues)
         {
-            NetworkClientMethodCallDialog dialog = new NetworkClientMethodCallDialog(this, _connectionId, _objectId, _methodInfo, _parametersValues);
-            // Blocks the calling thread and pumps the listener until the dialog ends or is
-            // aborted, for example by a reply, an error value or a closed connection. It then
-            // returns whatever the dialog holds as its Result.
-            OpenDialog(dialog);
-            while (dialog.State == NetworkDialogState.Begun)
-            {
-                listener.DoEvents();
-            }
-            return dialog.Result;
+            return RunDialog(new NetworkClientMethodCallDialog(this, _connectionId, _objectId, _methodInfo, _parametersValues));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object InstanciateServerObject(int _connectionId, string _typeName, Type[] _argsType, object[] _argsValues)
         {
-            NetworkClientObjectInstanciationDialog dialog = new NetworkClientObjectInstanciationDialog(this, _connectionId, _typeName, _argsType, _argsValues);
             // Works like CallServerMethod, but the dialog carries a type name and constructor
             // argument types and values instead of an object id and method.
-            OpenDialog(dialog);
-            while (dialog.State == NetworkDialogState.Begun)
-            {
-                listener.DoEvents();
-            }
-            return dialog.Result;
+            return RunDialog(new NetworkClientObjectInstanciationDialog(this, _connectionId, _typeName, _argsType, _argsValues));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetServerProperty(int _connectionId, int _objectId, NetworkMessagePropertyHeader _propertyHeader)
+        public object ReleaseServerObject(int _connectionId, int _objectId)
         {
-            
+            return RunDialog(new NetworkClientObjectReleaseDialog(this, _connectionId, _objectId));
+        }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public object SetServerProperty(int _connectionId, int _objectId, NetworkMessagePropertyHeader _propertyHeader, object _value)
+        {
+            _propertyHeader.ObjectId = _objectId;
+            return RunDialog(new NetworkClientPropertySetDialog(this, _connectionId, _propertyHeader, _value));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public object GetServerProperty(int _connectionId, int _objectId, NetworkMessagePropertyHeader _propertyHeader)
         {
+            _propertyHeader.ObjectId = _objectId;
+            return RunDialog(new NetworkClientPropertyGetDialog(this, _connectionId, _propertyHeader));
+        }
 
-            return null;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private object RunDialog(NetworkClientDialog _dialog)
+        {
+            // Blocks the calling thread and pumps the listener until the dialog ends or is
+            // aborted, for example by a reply, an error value or a closed connection. It then
+            // returns whatever the dialog holds as its Result.
+            OpenDialog(_dialog);
+            while (_dialog.State == NetworkDialogState.Begun)
+            {
+                listener.DoEvents();
+            }
+            return _dialog.Result;
         }
 
         public NetworkClientListener ClientListener

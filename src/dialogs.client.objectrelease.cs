@@ -1,12 +1,13 @@
 /*
- * Client dialog that adds nothing to NetworkClientDialog, so Begin and Receive keep the base no-op
- * behaviour.
+ * Client dialog that releases a server object: once the server accepts the dialog it sends the
+ * object id, and ends on the server's answer.
  */
 namespace Quatevia.Network
 {
 	public class NetworkClientObjectReleaseDialog : NetworkClientDialog
 	{
-		public NetworkClientObjectReleaseDialog(NetworkClientDispatcher _dispatcher, int _connexionId) : base(_dispatcher, _connexionId)
+		public NetworkClientObjectReleaseDialog(NetworkClientDispatcher _dispatcher, int _connexionId, int _objectId)
+			: base(_dispatcher, _connexionId, Constants.DialogTypes.ObjectRelease, new NetworkMessageObjectRelease(_objectId))
 		{
 			/* Dialogue client serveur de type ObjectRelease
 			 */

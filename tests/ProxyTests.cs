@@ -30,6 +30,46 @@ namespace Quatevia.Network.Tests
             return (string)HandleMethodCallResult(CallCurrentMethod(new object[] { _text }), typeof(string));
         }
 
+        public string Name
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return (string)HandleMethodCallResult(GetCurrentProperty(), typeof(string)); }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { SetCurrentProperty(value); }
+        }
+
+        public int Total
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return (int)HandleMethodCallResult(GetCurrentProperty(), typeof(int)); }
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { SetCurrentProperty(value); }
+        }
+
+        /// <summary>
+        /// Calc has a ReadOnly property without a setter and no Nickname property.
+        /// </summary>
+        public int ReadOnly
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set { SetCurrentProperty(value); }
+        }
+
+        public string Nickname
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return (string)HandleMethodCallResult(GetCurrentProperty(), typeof(string)); }
+        }
+
+        /// <summary>
+        /// Sets Name and reads Total and Hello by naming them on Calc.
+        /// </summary>
+        public string ByName(string _name)
+        {
+            SetProperty(typeof(Calc), "Name", _name);
+            return GetProperty(typeof(Calc), "Total") + " " + CallMethod(typeof(Calc), "Hello");
+        }
+
         public object Check(object _result, Type _expected)
         {
             return HandleMethodCallResult(_result, _expected);
@@ -61,6 +101,42 @@ namespace Quatevia.Network.Tests
             Assert.Equal("hello local", local.Hello());
             Assert.Equal(6, local.Twice(3));
             Assert.Equal("boom", Assert.IsType<TargetInvocationException>(Record.Exception(() => local.Fail("boom"))).InnerException.Message);
+        }
+
+        [Fact]
+        public void ProxyReadsAndWritesServerProperties()
+        {
+            using (Loopback net = new Loopback(40132))
+            {
+                int id = net.Connect();
+                CalcProxy proxy = new CalcProxy(net.Client, id);
+
+                proxy.Name = "Message";
+                proxy.Total = 42;
+
+                Assert.Equal("Message", proxy.Name);
+                Assert.Equal(42, proxy.Total);
+                Assert.Equal("hello Message", proxy.Hello());
+                Assert.Equal("42 hello named", proxy.ByName("named"));
+                Assert.IsType<DispatcherException>(Record.Exception(() => proxy.Nickname));
+                Assert.IsType<DispatcherException>(Record.Exception(() => proxy.ReadOnly = 1));
+                Assert.IsType<DispatcherException>(net.Client.SetServerProperty(id, proxy.ObjectId, new NetworkMessagePropertyHeader(0, typeof(Calc).GetProperty("Total")), "text"));
+                Assert.Equal(42, proxy.Total);
+            }
+        }
+
+        [Fact]
+        public void ProxyReadsAndWritesLocalProperties()
+        {
+            Calc local = new Calc();
+            CalcProxy proxy = new CalcProxy(local);
+
+            proxy.Name = "Message";
+            proxy.Total = 42;
+
+            Assert.Equal("Message", proxy.Name);
+            Assert.Equal(42, local.Total);
+            Assert.Equal("42 hello named", proxy.ByName("named"));
         }
 
         [Fact]
