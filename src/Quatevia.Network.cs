@@ -187,7 +187,10 @@ namespace Quatevia.Network
             NetworkDialog openedDialog = dialogs.Find(d => d.ConnectionId.Equals(_connectionId) && d.State == NetworkDialogState.Begun);
             if (openedDialog != null)
                 openedDialog.Abort(new DispatcherException(string.Format(Messages.Dispatcher.DispatcherNewDialogOpened, openedDialog.ConnectionId)), true);
-            return OpenDialog(CreateDialog(_connectionId, _dialogType));
+            // CreateDialog may return no dialog, which the begin reply reports to the peer as a
+            // refusal.
+            NetworkDialog dialog = CreateDialog(_connectionId, _dialogType);
+            return dialog == null ? null : OpenDialog(dialog);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

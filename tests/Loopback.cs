@@ -10,13 +10,14 @@ namespace Quatevia.Network.Tests
     /// </summary>
     public sealed class Loopback : IDisposable
     {
-        public readonly NetworkServerDispatcher Server = new NetworkServerDispatcher();
+        public readonly NetworkServerDispatcher Server;
         public readonly NetworkClientDispatcher Client = new NetworkClientDispatcher();
         public readonly int Port;
 
-        public Loopback(int _port, bool _allowAll = true)
+        public Loopback(int _port, bool _allowAll = true, NetworkServerDispatcher _server = null)
         {
             Port = _port;
+            Server = _server ?? new NetworkServerDispatcher();
             Server.InstanciableType.Add(typeof(Calc));
             Server.AllowAllClients = _allowAll;
             Server.Listen("127.0.0.1", _port);
