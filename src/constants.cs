@@ -21,7 +21,7 @@ namespace Quatevia.Network
 
         /// <summary>
         /// Each code must stay distinct because the server reads the kind from this number alone;
-        /// the client dialogs here send MethodCall and ObjetInstanciation.
+        /// each client dialog sends the code of its own kind.
         /// </summary>
         public static class DialogTypes
         {

@@ -36,18 +36,24 @@ namespace Quatevia.Network
 		public virtual void End(object _result, bool _isInitiator)
 		{
 			// The end notice goes out before the state changes, so a caller waiting on State
-			// cannot begin its next dialog before the peer has been told this one ended.
-			if (_isInitiator)
+			// cannot begin its next dialog before the peer has been told this one ended; the
+			// state changes even if the notice fails.
+			try
 			{
-				Send(new NetworkMessageDialogEnd(_result));
+				if (_isInitiator)
+				{
+					Send(new NetworkMessageDialogEnd(_result));
+				}
 			}
-
-			result = _result;
-			state = NetworkDialogState.Terminated;			
-
-			if (dispatcher.FreeClosedDialogs)
+			finally
 			{
-				dispatcher.Dialogs.Remove(this);
+				result = _result;
+				state = NetworkDialogState.Terminated;			
+
+				if (dispatcher.FreeClosedDialogs)
+				{
+					dispatcher.Dialogs.Remove(this);
+				}
 			}
 		}
 
@@ -56,21 +62,26 @@ namespace Quatevia.Network
 			// The abort notice goes out only if the connection still exists and is connected, so
 			// aborting after a close does not write to a dead connection. Like the end notice, it
 			// is sent before the state lets a waiting caller go on.
-			if (_isInitialor)
+			try
 			{
-				NetworkConnection c = dispatcher.Listener.ConnectionById(connectionId);
-				if (c != null && c.Connected)
+				if (_isInitialor)
 				{
-					Send(new NetworkMessageDialogAbort(ex));
+					NetworkConnection c = dispatcher.Listener.ConnectionById(connectionId);
+					if (c != null && c.Connected)
+					{
+						Send(new NetworkMessageDialogAbort(ex));
+					}
 				}
 			}
-
-			result = ex;
-			state = NetworkDialogState.TerminatedNotCompleted;
-
-			if (dispatcher.FreeClosedDialogs)
+			finally
 			{
-				dispatcher.Dialogs.Remove(this);
+				result = ex;
+				state = NetworkDialogState.TerminatedNotCompleted;
+
+				if (dispatcher.FreeClosedDialogs)
+				{
+					dispatcher.Dialogs.Remove(this);
+				}
 			}
 		}
 		
