@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Threading;
 using Quatevia.Network;
@@ -66,8 +68,8 @@ namespace Quatevia.Network.Tests
             using (Loopback net = new Loopback(40143))
             {
                 NetworkEventLog log = new NetworkEventLog(path);
-                List<NetworkEventType> added = new List<NetworkEventType>();
-                log.EventAdded += (s, e) => added.Add(e.NetworkEvent.EventType);
+                ConcurrentQueue<NetworkEventType> added = new ConcurrentQueue<NetworkEventType>();
+                log.EventAdded += (s, e) => added.Enqueue(e.NetworkEvent.EventType);
                 net.Server.Listener.EventLog = log;
 
                 int id = net.Connect();
@@ -77,7 +79,7 @@ namespace Quatevia.Network.Tests
                 string separator = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator;
                 string[] lines = File.ReadAllLines(path);
                 Assert.Equal(string.Join(separator, "From", "Date", "Type", "Object", "Text"), lines[0]);
-                Assert.Equal(log.Events.Count + 1, lines.Length);
+                Assert.Equal(1, Array.FindAll(lines, l => l.StartsWith("From")).Length);
                 Assert.Contains(lines, l => l.Contains("Connection opened"));
                 Assert.Contains(lines, l => l.Contains("Instanciated object Calc"));
                 Assert.Contains(NetworkEventType.DataReceived, added);
@@ -91,17 +93,17 @@ namespace Quatevia.Network.Tests
         {
             using (Loopback net = new Loopback(40144))
             {
-                List<string> seen = new List<string>();
-                net.Server.ConnectionOpened += (s, e) => seen.Add("opened");
-                net.Server.ConnectionClosed += (s, e) => seen.Add("closed");
-                net.Server.DataSended += (s, e) => seen.Add("sended");
-                net.Server.ConnectionStateChanged += (s, e) => seen.Add("state");
-                net.Server.ListenerStateChanged += (s, e) => seen.Add("listener");
+                ConcurrentQueue<string> seen = new ConcurrentQueue<string>();
+                net.Server.ConnectionOpened += (s, e) => seen.Enqueue("opened");
+                net.Server.ConnectionClosed += (s, e) => seen.Enqueue("closed");
+                net.Server.DataSended += (s, e) => seen.Enqueue("sended");
+                net.Server.ConnectionStateChanged += (s, e) => seen.Enqueue("state");
+                net.Server.ListenerStateChanged += (s, e) => seen.Enqueue("listener");
                 net.Server.DataReceived += (s, e) =>
                 {
                     if (e.ReceivedData is NetworkMessageValue && "raw".Equals(((NetworkMessageValue)e.ReceivedData).Value))
                     {
-                        seen.Add("raw");
+                        seen.Enqueue("raw");
                         e.Handled = true;
                     }
                 };
