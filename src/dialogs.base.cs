@@ -47,13 +47,7 @@ namespace Quatevia.Network
 			}
 			finally
 			{
-				result = _result;
-				state = NetworkDialogState.Terminated;			
-
-				if (dispatcher.FreeClosedDialogs)
-				{
-					dispatcher.Dialogs.Remove(this);
-				}
+				Finish(_result, NetworkDialogState.Terminated);
 			}
 		}
 
@@ -75,13 +69,18 @@ namespace Quatevia.Network
 			}
 			finally
 			{
-				result = ex;
-				state = NetworkDialogState.TerminatedNotCompleted;
+				Finish(ex, NetworkDialogState.TerminatedNotCompleted);
+			}
+		}
 
-				if (dispatcher.FreeClosedDialogs)
-				{
-					dispatcher.Dialogs.Remove(this);
-				}
+		private void Finish(object _result, NetworkDialogState _state)
+		{
+			result = _result;
+			state = _state;
+
+			if (dispatcher.FreeClosedDialogs)
+			{
+				dispatcher.Dialogs.Remove(this);
 			}
 		}
 		
