@@ -195,12 +195,9 @@ namespace Quatevia.Network
 				{
 					int i = typeName.LastIndexOf('.');
 
-					if (i >= 0)
-					{
-						typeName = typeName.Substring(i + 1);
+					typeName = typeName.Substring(i + 1);
 
-						t = instanciableType.Find(delegate(Type ty) { return ty.Name.ToUpper().Equals(typeName); });
-					}
+					t = instanciableType.Find(delegate(Type ty) { return ty.Name.ToUpper().Equals(typeName); });
 				}
 
 				return t;

@@ -126,11 +126,10 @@ namespace Quatevia.Network
                     {
                         object parameterValue = (_message as NetworkMessageValue).Value;
 
-                        // Uses exact type equality, so a derived or convertible type does not
-                        // match; a mismatched value is neither stored nor answered, and the index
-                        // stays where it was.
-                        if(parameterValue.GetType().Equals(
-                            methodHeader.ParametersTypes.ParameterType(parameterIndex)))
+                        // The value must be one the declared type can hold; a mismatched value
+                        // is neither stored nor answered, and the index stays where it was.
+                        if(methodHeader.ParametersTypes.ParameterType(parameterIndex).IsAssignableFrom(
+                            parameterValue.GetType()))
                         {
                             methodParametersValues.Add(
                                 new NetworkMessageValue(parameterValue));

@@ -53,6 +53,7 @@ namespace Quatevia.Network.Tests
 
                 Assert.Equal("hello ", net.Call(id, plain, "Hello"));
                 Assert.Equal(8, net.Call(id, plain, "Twice", 4));
+                Assert.Equal("got 5", net.Call(id, plain, "Describe", 5));
                 Assert.Equal(16, net.Call(id, (int)withArgs, "Add", 1, 2, 3));
                 Assert.Equal("hello n", net.Call(id, (int)withArgs, "Hello"));
             }

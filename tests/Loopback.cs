@@ -55,6 +55,7 @@ namespace Quatevia.Network.Tests
         public int ReadOnly { get { return 7; } }
         public string Hello() { return "hello " + Name; }
         public int Twice(int _value) { return 2 * _value; }
+        public string Describe(object _value) { return "got " + _value; }
         public int Add(int _a, int _b, int _c) { Total += _a + _b + _c; return Total; }
         public string Fail(string _text) { throw new InvalidOperationException(_text); }
         public string ReadFile(System.IO.FileInfo _file) { return _file.FullName + "|" + System.IO.File.ReadAllText(_file.FullName); }

@@ -39,6 +39,7 @@ namespace Quatevia.Network.Tests
             {
                 Assert.Equal(typeof(Calc), net.Server.FindInstanciableType(" quatevia.network.tests.CALC "));
                 Assert.Equal(typeof(Calc), net.Server.FindInstanciableType("Elsewhere.Calc"));
+                Assert.Equal(typeof(Calc), net.Server.FindInstanciableType("Calc"));
                 Assert.Null(net.Server.FindInstanciableType(typeof(Loopback).FullName));
 
                 int id = net.Connect();
