@@ -124,10 +124,10 @@ namespace Quatevia.Network
                     {
                         object parameterValue = (_message as NetworkMessageValue).Value;
 
-                        // Exact type match against the declared parameter type; a value of another
-                        // type is not stored or answered, and argsIndex does not advance.
-                        if (parameterValue.GetType().Equals(
-                            typeDescription.ConstructorParametersTypes.ParameterType(argsIndex)))
+                        // The value must be one the declared parameter type can hold; a value of
+                        // another type is not stored or answered, and argsIndex does not advance.
+                        if (typeDescription.ConstructorParametersTypes.ParameterType(argsIndex).IsAssignableFrom(
+                            parameterValue.GetType()))
                         {
                             constructorArgs.Add(parameterValue);
                             argsIndex++;

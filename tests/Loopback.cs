@@ -50,6 +50,7 @@ namespace Quatevia.Network.Tests
     {
         public Calc() { }
         public Calc(string _name, int _total) { Name = _name; Total = _total; }
+        public Calc(object _name) { Name = "" + _name; }
         public string Name { get; set; }
         public int Total { get; set; }
         public int ReadOnly { get { return 7; } }

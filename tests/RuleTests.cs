@@ -43,11 +43,13 @@ namespace Quatevia.Network.Tests
                 Assert.Null(net.Server.FindInstanciableType(typeof(Loopback).FullName));
 
                 int id = net.Connect();
-                object wrongSignature = net.Client.InstanciateServerObject(id, typeof(Calc).FullName, new[] { typeof(int) }, new object[] { 1 });
+                object wrongSignature = net.Client.InstanciateServerObject(id, typeof(Calc).FullName, new[] { typeof(int), typeof(int) }, new object[] { 1, 2 });
+                object baseTypeSignature = net.Client.InstanciateServerObject(id, "Calc", new[] { typeof(object) }, new object[] { 5 });
                 object wrongReturnType = net.Client.CallServerMethod(id, net.Create(id), typeof(RuleTests).GetMethod("Twice"), new object[] { 1 });
 
                 Assert.IsType<DispatcherException>(wrongSignature);
                 Assert.IsType<DispatcherException>(wrongReturnType);
+                Assert.IsType<int>(baseTypeSignature);
             }
         }
 
