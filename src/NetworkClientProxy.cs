@@ -198,9 +198,9 @@ namespace Quatevia.Network
             {
                 // calling locale
                 MethodInfo method = methodInfo;
-                methodInfo = localObject.GetType().GetMethod(method.Name);
-                // The lookup matches only the calling method's name among the public methods
-                // of the local object's type, so parameter types take no part in finding it.
+                methodInfo = localObject.GetType().GetMethod(method.Name, Array.ConvertAll(method.GetParameters(), p => p.ParameterType));
+                // The lookup matches the calling method's name and parameter types among the
+                // public methods of the local object's type, so overloads are told apart.
                 if (methodInfo == null)
                 {
                     throw new DispatcherException(String.Format("Could not find method {0}({1}) in local object.",method.Name,method.MemberType));
@@ -225,7 +225,7 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected object CallMethod(Type _type, string _methodName)
         {
-            return this.CallMethod(_type.GetMethod(_methodName), null);
+            return this.CallMethod(_type.GetMethod(_methodName, Type.EmptyTypes), null);
         }
 
         #region Fields - Properties getter/setter

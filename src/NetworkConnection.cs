@@ -66,10 +66,14 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void InternalSend(ISerializable _dataToSend)
         {
-            while (!this.sendingFile && this.sending && this.Connected)
-                this.DoEvents();
+            // Waiting and taking the flag happen under one lock, so two threads never send at once.
+            lock (this.sendQueue)
+            {
+                while (!this.sendingFile && this.sending && this.Connected)
+                    this.DoEvents();
             
-            if (!this.sendingFile) this.sending = true;    
+                if (!this.sendingFile) this.sending = true;    
+            }
             
             try
             {
@@ -143,6 +147,8 @@ namespace Quatevia.Network
                                         dataLength = this.usedCryptographyAlgo.Encrypt(buffer, 0, buffer.Length, this.encryptionBuffer);
                                     }
                                                                                                          
+                                    // The message's length goes first, so the other end reads it whole.
+                                    socket.Send(BitConverter.GetBytes(dataLength));
                                     socket.Send(dataToSend, dataLength, SocketFlags.None);
                     
                                     if (packetId > 0)
@@ -197,6 +203,11 @@ namespace Quatevia.Network
                             this.Close();
                             return;    
                         }
+                        // The first read brings the message's length; the rest of it and then the
+                        // whole message are read before the message is taken.
+                        this.ReceiveAll(bytesRead, 4 - bytesRead);
+                        bytesRead = BitConverter.ToInt32(this.ReceptionBuffer, 0);
+                        this.ReceiveAll(0, bytesRead);
                     }
                     catch 
                     {
@@ -300,7 +311,7 @@ namespace Quatevia.Network
                     {
                         try
                         {
-                            this.socket.BeginReceive(this.ReceptionBuffer, 0, 262144, SocketFlags.None, new AsyncCallback(this.ReadCallback), this);
+                            this.socket.BeginReceive(this.ReceptionBuffer, 0, 4, SocketFlags.None, new AsyncCallback(this.ReadCallback), this);
                         }
                         catch
                         {
@@ -313,24 +324,39 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void AssigneReceivedData(object _data)
         {
-            this.receptionQueue.Add(_data);
+            lock (this.receptionQueue)
+                this.receptionQueue.Add(_data);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ReceiveAll(int _offset, int _count)
+        {
+            for (int received; _count > 0; _offset += received, _count -= received)
+                if ((received = this.socket.Receive(this.ReceptionBuffer, _offset, _count, SocketFlags.None)) == 0)
+                    throw new NetworkException("Connection closed in the middle of a message");
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void InternalReceive()
         {
             
-            if (this.receptionQueue.Count > 0)
-            {
-                object _data = this.receptionQueue[0];
-        
-                this.receptionQueue.RemoveAt(0);
+            object _data = null;
 
-                if (_data != null)
+            // Taken under the lock the receive callback adds under; handled outside it.
+            lock (this.receptionQueue)
+            {
+                if (this.receptionQueue.Count > 0)
                 {
-                    this.ConnectionDataReceived(_data);
-                    this.receivedQueue.Add(_data);
+                    _data = this.receptionQueue[0];
+        
+                    this.receptionQueue.RemoveAt(0);
                 }
+            }
+
+            if (_data != null)
+            {
+                this.ConnectionDataReceived(_data);
+                this.receivedQueue.Add(_data);
             }
         }
         
@@ -393,6 +419,10 @@ namespace Quatevia.Network
             {
                 try
                 {
+                    // An empty file sends no chunk, so its copy is created here.
+                    if (this.fileStream == null)
+                        this.ReceiveFile(new byte[0], 0);
+
                     if (this.fileStream != null)
                     {
                         try
@@ -508,7 +538,7 @@ namespace Quatevia.Network
             this.socket = _socket;
             IPEndPoint ipEndPoint = (IPEndPoint)_socket.RemoteEndPoint;
             this.remoteIPAdress = ipEndPoint.Address.ToString() + ":" + ipEndPoint.Port.ToString();
-            this.Socket.BeginReceive(this.ReceptionBuffer, 0, 262144, SocketFlags.None, new AsyncCallback(this.ReadCallback), this);
+            this.Socket.BeginReceive(this.ReceptionBuffer, 0, 4, SocketFlags.None, new AsyncCallback(this.ReadCallback), this);
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -72,7 +72,7 @@ namespace Quatevia.Network
                     }
                     // A path dir\net.csv becomes dir\net.1.csv. On the next rollover the .1 is
                     // stripped first, giving dir\net.2.csv rather than dir\net.1.2.csv.
-                    this.logFilePath = String.Concat(directory, "\\", filename, ".", ++purgeCount, extension);
+                    this.logFilePath = Path.Combine(directory, String.Concat(filename, ".", ++purgeCount, extension));
                 }
             }
 
@@ -97,17 +97,18 @@ namespace Quatevia.Network
         {
             // Any IO failure is swallowed. incrementalOffset is then left unchanged, so the same
             // events are tried again on the next Flush.
+            StreamWriter writer = null;
             try
             {
-                // if directory name does not exist, create it
-                if (!Directory.Exists(Path.GetDirectoryName(this.logFilePath)))
+                // if directory name does not exist, create it (a bare file name has none)
+                if (Path.GetDirectoryName(this.logFilePath) != String.Empty && !Directory.Exists(Path.GetDirectoryName(this.logFilePath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(this.logFilePath));
                 }
 
                 // Appends when the file already exists, so rows from successive flushes build up
                 // in one file.
-                StreamWriter writer = new StreamWriter(this.logFilePath, File.Exists(this.logFilePath));
+                writer = new StreamWriter(this.logFilePath, File.Exists(this.logFilePath));
                 for (int i = incrementalOffset; i < events.Count; i++)
                 {
                     // if first event then write the CSV headline
@@ -134,6 +135,15 @@ namespace Quatevia.Network
             }
             catch
             {
+                // The file is released even when a write failed; a failing close is swallowed too.
+                try
+                {
+                    if (writer != null)
+                        writer.Close();
+                }
+                catch
+                {
+                }
             }
         }
 

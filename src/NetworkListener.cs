@@ -520,9 +520,12 @@ namespace Quatevia.Network
                 // Sleeps one millisecond before checking the outcome.
                 DoEvents();
 
-                //Check for any internal crash
+                //Check for any internal crash; the ended thread is dropped so a later Listen can retry
                 if (crashException != null)
+                {
+                    listeningThread = null;
                     throw crashException;
+                }
 
                 //Check if the connection fail with timeout exception
                 if (_timeOutExpired)

@@ -41,6 +41,8 @@ namespace Quatevia.Network
             result.Append(">");
             result.Append((fieldValue == null) ? "-" : fieldValue.ToString());
             result.Append("</");
+            result.Append((fieldName == null) ? "unknown" : fieldName);
+            result.Append(">");
             return result.ToString();
         }
         public String Name

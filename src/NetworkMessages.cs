@@ -245,7 +245,13 @@ namespace Quatevia.Network
 	{
 		private UserExceptionLocation location;
 
-		public UserException(SerializationInfo info, StreamingContext context) : base(info, context) { location = UserExceptionLocation.Unknown; }
+		public UserException(SerializationInfo info, StreamingContext context) : base(info, context) { location = (UserExceptionLocation)info.GetValue("Location", typeof(UserExceptionLocation)); }
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("Location", location);
+		}
 
 		public UserException(string _message)
 			: base(_message)

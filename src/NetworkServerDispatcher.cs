@@ -320,7 +320,7 @@ namespace Quatevia.Network
 
 			for (int iParam = 0; iParam < _methodHeader.ParametersTypes.ParametersCount; iParam++)
 			{
-				if (!_methodHeader.ParametersTypes.ParameterType(iParam).Equals(pi[iParam].ParameterType))
+				if (!pi[iParam].ParameterType.IsAssignableFrom(_methodHeader.ParametersTypes.ParameterType(iParam)))
 					throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherBadTypeForParameterValue, iParam, pi[iParam].Name, _methodHeader.MethodName, _methodHeader.ObjectId));
 
 				parameters[iParam] = _parametersValues[iParam].Value;
@@ -371,7 +371,7 @@ namespace Quatevia.Network
 			if (pi == null)
 				throw new DispatcherException(String.Format(Messages.Dispatcher.DispatcherPropertyNotFound, _propertyHeader.PropertyName, _objectId, o.GetType().Name));
 
-			if (pi.PropertyType.IsAssignableFrom(_propertyValue.Value.GetType()))
+			if (_propertyValue.Value == null || pi.PropertyType.IsAssignableFrom(_propertyValue.Value.GetType()))
 			{
 				if (pi.CanWrite)
 					pi.SetValue(o, _propertyValue.Value, null);

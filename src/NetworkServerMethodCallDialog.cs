@@ -126,9 +126,9 @@ namespace Quatevia.Network
                     {
                         object parameterValue = (_message as NetworkMessageValue).Value;
 
-                        // The value must be one the declared type can hold; a mismatched value
-                        // is neither stored nor answered, and the index stays where it was.
-                        if(methodHeader.ParametersTypes.ParameterType(parameterIndex).IsAssignableFrom(
+                        // The value must be null or one the declared type can hold; a mismatched
+                        // value aborts the dialog.
+                        if(parameterValue == null || methodHeader.ParametersTypes.ParameterType(parameterIndex).IsAssignableFrom(
                             parameterValue.GetType()))
                         {
                             methodParametersValues.Add(
@@ -147,6 +147,14 @@ namespace Quatevia.Network
                             {
                             	Send(new NetworkMessageValue(true));
                             }
+                        }
+                        else
+                        {
+                            Abort(new DispatcherException(
+                                string.Format(Messages.Dispatcher.DispatcherBadMethodParameter,
+                                parameterIndex,
+                                methodHeader.MethodName)),
+                                true);
                         }
                     }
                     else

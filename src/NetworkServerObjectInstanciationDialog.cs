@@ -80,7 +80,10 @@ namespace Quatevia.Network
                         }
                         catch (DispatcherException _exception)
                         {
+                            // Aborted once: a second abort notice would end the client's next
+                            // dialog.
                             Abort(_exception, true);
+                            return;
                         }
 
                         if (constructorInfo == null)
@@ -124,9 +127,9 @@ namespace Quatevia.Network
                     {
                         object parameterValue = (_message as NetworkMessageValue).Value;
 
-                        // The value must be one the declared parameter type can hold; a value of
-                        // another type is not stored or answered, and argsIndex does not advance.
-                        if (typeDescription.ConstructorParametersTypes.ParameterType(argsIndex).IsAssignableFrom(
+                        // The value must be null or one the declared parameter type can hold; a
+                        // value of another type aborts the dialog.
+                        if (parameterValue == null || typeDescription.ConstructorParametersTypes.ParameterType(argsIndex).IsAssignableFrom(
                             parameterValue.GetType()))
                         {
                             constructorArgs.Add(parameterValue);
@@ -144,6 +147,14 @@ namespace Quatevia.Network
                             {
                                 Send(new NetworkMessageValue(true));
                             }
+                        }
+                        else
+                        {
+                            Abort(new DispatcherException(
+                                string.Format(Messages.Dispatcher.DispatcherBadConstructorParameter,
+                                argsIndex,
+                                typeDescription.TypeName)),
+                                true);
                         }
                     }
                     else

@@ -98,7 +98,7 @@ namespace Quatevia.Network
             /// when the server refuses the instantiation header.
             /// </summary>
             public const string DispatcherBadConstructorHeader = "Le constructeur comportant {0} paramètres pour le type {1} n'a pas été trouvée sur le serveur avec la signature fournie";
-            public const string DispatcherUnableToInstanciateObject = "Impossible de lancer l'instanciation distante du type {} depuis le client";
+            public const string DispatcherUnableToInstanciateObject = "Impossible de lancer l'instanciation distante du type {0} depuis le client";
             /// <summary>
             /// Both take the connection number as {0}; one is for an unknown connection, the other
             /// for a closed one.

@@ -19,6 +19,14 @@ namespace Quatevia.Network.Tests
 
                 Assert.True(allowed.Connect() > 0);
                 Assert.ThrowsAny<Exception>(() => other.Connect());
+
+                NetworkServerDispatcher late = new NetworkServerDispatcher();
+                late.AllowAllClients = true;
+                Assert.ThrowsAny<Exception>(() => late.Listen("127.0.0.1", 40112));
+                other.Server.Close();
+                late.Listen("127.0.0.1", 40112);
+                Assert.True(other.Connect() > 0);
+                late.Close();
             }
         }
 
@@ -54,9 +62,20 @@ namespace Quatevia.Network.Tests
                 Assert.Equal("hello ", net.Call(id, plain, "Hello"));
                 Assert.Equal(8, net.Call(id, plain, "Twice", 4));
                 Assert.Equal("got 5", net.Call(id, plain, "Describe", 5));
+                Assert.Equal("got pear", net.Client.CallServerMethod(id, plain, typeof(CallTests).GetMethod("Describe"), new object[] { "pear" }));
+                Assert.Equal("got ", net.Call(id, plain, "Describe", (object)null));
+                Assert.Equal("got System.Byte[]", net.Call(id, plain, "Describe", new byte[250000]));
                 Assert.Equal(16, net.Call(id, (int)withArgs, "Add", 1, 2, 3));
                 Assert.Equal("hello n", net.Call(id, (int)withArgs, "Hello"));
             }
+        }
+
+        /// <summary>
+        /// Declares a narrower parameter than Calc.Describe(object).
+        /// </summary>
+        public static string Describe(string _value)
+        {
+            return null;
         }
 
         [Fact]
@@ -89,11 +108,15 @@ namespace Quatevia.Network.Tests
                 object thrown = net.Call(id, objectId, "Fail", "boom");
                 object notFound = net.Client.CallServerMethod(id, objectId, typeof(string).GetMethod("Trim", Type.EmptyTypes), null);
                 object unknownObject = net.Call(id, 99, "Hello");
+                object wrongValue = net.Call(id, objectId, "Twice", "x");
+                object wrongConstructorValue = net.Client.InstanciateServerObject(id, "Calc", new[] { typeof(int) }, new object[] { "x" });
 
                 Assert.IsType<DispatcherException>(unregistered);
                 Assert.Equal("boom", Assert.IsAssignableFrom<Exception>(thrown).InnerException.Message);
                 Assert.IsType<DispatcherException>(notFound);
                 Assert.IsType<DispatcherException>(unknownObject);
+                Assert.IsType<DispatcherException>(wrongValue);
+                Assert.IsType<DispatcherException>(wrongConstructorValue);
                 Assert.Equal("hello ", net.Call(id, objectId, "Hello"));
             }
         }

@@ -76,6 +76,14 @@ namespace Quatevia.Network.Tests
         }
     }
 
+    /// <summary>
+    /// Calc with an overload of Hello, which a local call must tell apart.
+    /// </summary>
+    public class PoliteCalc : Calc
+    {
+        public string Hello(string _to) { return "hello " + _to; }
+    }
+
     public class ProxyTests
     {
         [Fact]
@@ -100,6 +108,7 @@ namespace Quatevia.Network.Tests
 
             Assert.Equal("hello local", local.Hello());
             Assert.Equal(6, local.Twice(3));
+            Assert.Equal("hello ", new CalcProxy(new PoliteCalc()).Hello());
             Assert.Equal("boom", Assert.IsType<TargetInvocationException>(Record.Exception(() => local.Fail("boom"))).InnerException.Message);
         }
 
@@ -122,6 +131,8 @@ namespace Quatevia.Network.Tests
                 Assert.IsType<DispatcherException>(Record.Exception(() => proxy.ReadOnly = 1));
                 Assert.IsType<DispatcherException>(net.Client.SetServerProperty(id, proxy.ObjectId, new NetworkMessagePropertyHeader(0, typeof(Calc).GetProperty("Total")), "text"));
                 Assert.Equal(42, proxy.Total);
+                proxy.Name = null;
+                Assert.Null(proxy.Name);
             }
         }
 

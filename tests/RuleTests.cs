@@ -78,6 +78,13 @@ namespace Quatevia.Network.Tests
                 Assert.Equal(103, lines.Length);
                 Assert.StartsWith("From", lines[0]);
                 Assert.Contains("Connection closed", lines[102]);
+
+                string bareName = Path.GetFileName(Path.GetDirectoryName(path)) + ".csv";
+                NetworkEventLog bare = new NetworkEventLog(bareName);
+                bare.AddEvent(new NetworkEvent(NetworkEventType.Misc, "here", "bare", ""));
+                bare.Flush();
+                Assert.True(File.Exists(bareName));
+                File.Delete(bareName);
             }
             finally
             {

@@ -35,6 +35,8 @@ namespace Quatevia.Network.Tests
                     Assert.Equal("file content", answer[1]);
                     Assert.NotEqual(source, answer[0]);
                     Assert.True(File.Exists(answer[0]));
+                    File.WriteAllText(source, "");
+                    Assert.EndsWith("|", (string)net.Call(id, objectId, "ReadFile", new FileInfo(source)));
                     net.Client.Listener.CloseConnection(id);
                     Assert.True(WaitFor(() => !File.Exists(answer[0])));
                 }
