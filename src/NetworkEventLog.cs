@@ -101,9 +101,10 @@ namespace Quatevia.Network
             try
             {
                 // if directory name does not exist, create it (a bare file name has none)
-                if (Path.GetDirectoryName(this.logFilePath) != String.Empty && !Directory.Exists(Path.GetDirectoryName(this.logFilePath)))
+                string directory = Path.GetDirectoryName(this.logFilePath);
+                if (directory != String.Empty && !Directory.Exists(directory))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(this.logFilePath));
+                    Directory.CreateDirectory(directory);
                 }
 
                 // Appends when the file already exists, so rows from successive flushes build up
