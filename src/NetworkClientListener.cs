@@ -74,7 +74,7 @@ namespace Quatevia.Network
                     while (!result.Autorized && result.Connected && (result.AbortException == null))
                     {
                         Thread.Sleep(10);
-                        hasTimeout = DateTime.Now.Subtract(timeCon).TotalSeconds > 5;
+                        hasTimeout = DateTime.Now.Subtract(timeCon).TotalSeconds > Constants.ConnectionTimeOut;
                         if (hasTimeout)
                             break;
                     }
@@ -121,7 +121,7 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkConnection Connect(string _ipAdress)
         {
-            return Connect(_ipAdress, 3358);
+            return Connect(_ipAdress, Constants.DefaultPort);
         }
     }
 }

@@ -109,7 +109,7 @@ namespace Quatevia.Network
                                 
                                     try
                                     {
-                                        byte[] buffer = new byte[128450];
+                                        byte[] buffer = new byte[Constants.FileTransfertBufferSize];
                                         int readedBytes = 0;
 
                                         this.InternalSend(new NetworkPacket(new NetworkMessageFileSendBegin(fileToSend.FullName, fileAsMessage))); 
@@ -532,8 +532,8 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkConnection(int _id, Socket _socket)
         {
-            this.receptionBuffer = new byte[262144];
-            this.encryptionBuffer = new byte[262144];
+            this.receptionBuffer = new byte[Constants.ReceptionBufferSize];
+            this.encryptionBuffer = new byte[Constants.ReceptionBufferSize];
             this.id = _id;
             this.socket = _socket;
             IPEndPoint ipEndPoint = (IPEndPoint)_socket.RemoteEndPoint;

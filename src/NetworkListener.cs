@@ -223,7 +223,7 @@ namespace Quatevia.Network
                     return _connectionCheck;
 
             //Set new socket buffer
-            cnxSocket.ReceiveBufferSize = 262144;
+            cnxSocket.ReceiveBufferSize = Constants.ReceptionBufferSize;
 
             //Create new connection
             int _connectionId = connectionCounter++;
@@ -492,7 +492,7 @@ namespace Quatevia.Network
                 listeningThread.Start();
 
                 //The timeout value that's split wait time in parts
-                long _timeOut = (10*10000*1000); 
+                long _timeOut = Constants.ListeningTimeOut * TimeSpan.TicksPerSecond;
                 // Wall-clock DateTime.Now is used, so a clock change during the wait shortens or
                 // lengthens the limit.
                 DateTime _start = DateTime.Now;
@@ -1072,7 +1072,7 @@ namespace Quatevia.Network
         protected override void Activate()
         {
             //Apro la socket per la connessione
-            IPEndPoint or = this.endPoint == null ? new IPEndPoint(IPAddress.Any, 3358) : new IPEndPoint(endPoint.Address, endPoint.Port);
+            IPEndPoint or = this.endPoint == null ? new IPEndPoint(IPAddress.Any, Constants.DefaultPort) : new IPEndPoint(endPoint.Address, endPoint.Port);
             // An IPv4 TCP socket, so the endpoint's address must be IPv4; binding fails and the
             // crash reaches Listen otherwise.
             listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);

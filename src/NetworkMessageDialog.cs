@@ -45,19 +45,19 @@ namespace Quatevia.Network
             string res = base.ToString() + ":";
             switch (DialogType)
             {
-                case 1:
+                case Constants.DialogTypes.MethodCall:
                     res += "TransactionClient2Server";
                     break;
-                case 3:
+                case Constants.DialogTypes.ObjectRelease:
                     res += "TransactionClient2Server2Client";
                     break;
-                case 2:
+                case Constants.DialogTypes.ObjetInstanciation:
                     res += "TransactionServer2Client";
                     break;
-                case 5:
+                case Constants.DialogTypes.PropertyGet:
                     res += "TransactionServer2Client2Server";
                     break;
-                case 4:
+                case Constants.DialogTypes.PropertySet:
                     res += "TransactionType4";
                     break;
                 default:

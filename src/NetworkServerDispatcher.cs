@@ -47,23 +47,23 @@ namespace Quatevia.Network
 			NetworkDialog dialog;
 			switch (_dialogType)
 			{
-				case 1:
+				case Constants.DialogTypes.MethodCall:
 					dialog = new NetworkServerMethodCallDialog(this, _connectionId);
 					break;
 
-				case 2:
+				case Constants.DialogTypes.ObjetInstanciation:
 					dialog = new NetworkServerObjectInstanciationDialog(this, _connectionId);
 					break;
 
-				case 3:
+				case Constants.DialogTypes.ObjectRelease:
 					dialog = new NetworkServerObjectReleaseDialog(this, _connectionId);
 					break;
 
-				case 5:
+				case Constants.DialogTypes.PropertyGet:
 					dialog = new NetworkServerPropertyGetDialog(this, _connectionId);
 					break;
 
-				case 4:
+				case Constants.DialogTypes.PropertySet:
 					dialog = new NetworkServerPropertySetDialog(this, _connectionId);
 					break;
 

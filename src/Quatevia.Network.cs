@@ -158,7 +158,7 @@ namespace Quatevia.Network
             {
                 IPHostEntry hostEntry = Dns.GetHostEntry(_ipAddress);
                 IPAddress ipAddress = hostEntry.AddressList[0];
-                listener.EndPoint = new IPEndPoint(ipAddress, _port == 0 ? 3358 : _port);
+                listener.EndPoint = new IPEndPoint(ipAddress, _port == 0 ? Constants.DefaultPort : _port);
             }
             listener.Listen();
         }
