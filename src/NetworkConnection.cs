@@ -234,7 +234,7 @@ namespace Quatevia.Network
                                 BinaryFormatter bf = new BinaryFormatter();
                                 
                                 try{
-                                    receivedObject = (object)bf.Deserialize(ms);
+                                    receivedObject = bf.Deserialize(ms);
                                 }
                                 catch(Exception ex)
                                 {
@@ -546,7 +546,6 @@ namespace Quatevia.Network
         {
             this.id = _id;
             this.socket = null;
-            this.remoteIPAdress = string.Empty;
             this.abortException = _exception;
             this.remoteIPAdress = _address;
         }

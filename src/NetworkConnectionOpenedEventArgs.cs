@@ -24,8 +24,6 @@ namespace Quatevia.Network
 		public NetworkConnectionOpenedEventArgs(NetworkConnection _connection, bool _acceptConnection)
 			: base(_connection)
 		{
-			acceptConnection = true;
-
 			acceptConnection = _acceptConnection;
 		}
 

@@ -29,10 +29,6 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkEvent(NetworkEventType _eventType, string _ipAddress, object _eventObject, string _eventText)
         {
-            // Register fields values.
-            this.eventDesc = String.Empty;
-            this.eventText = String.Empty;
-            this.eventAddress = String.Empty;
             // This is local time taken when the event is constructed, not when it is logged or
             // written.
             this.eventDate = DateTime.Now;

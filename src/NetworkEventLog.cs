@@ -34,7 +34,6 @@ namespace Quatevia.Network
         public NetworkEventLog(string _logFilePath)
         {
             // register log file path
-            this.logFilePath = String.Empty;
             this.events = new List<NetworkEvent>();
             this.logFilePath = _logFilePath;
         }

@@ -30,9 +30,7 @@ namespace Quatevia.Network
         public NetworkMessage(SerializationInfo info, StreamingContext context)
         {
             fields = new List<NetworkMessageField>();
-            messageName = string.Empty;
             messageName = (string)info.GetValue("MessageName", typeof(string));
-            messageDesc = string.Empty;
             messageDesc = (string)info.GetValue("MessageDesc", typeof(string));
             int n = (int)info.GetValue("FieldCount", typeof(int));
             for (int c = 0; c < n; c++)
@@ -59,8 +57,6 @@ namespace Quatevia.Network
         public NetworkMessage(string _name, string _desc)
         {
             fields = new List<NetworkMessageField>();
-            messageName = string.Empty;
-            messageDesc = string.Empty;
             messageName = _name;
             messageDesc = _desc;
             if (fields.Count == 0)

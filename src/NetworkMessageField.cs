@@ -21,14 +21,12 @@ namespace Quatevia.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkMessageField(SerializationInfo info, StreamingContext context)
         {
-            fieldName = string.Empty;
             fieldName = (string)info.GetValue("FieldName", typeof(string));
-            fieldValue = (object)info.GetValue("FieldValue", typeof(object));
+            fieldValue = info.GetValue("FieldValue", typeof(object));
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public NetworkMessageField(string _name, Object _value)
         {
-            fieldName = string.Empty;
             fieldName = _name;
             fieldValue = _value;
         }

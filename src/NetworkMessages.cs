@@ -43,7 +43,7 @@ namespace Quatevia.Network
 		}
 		public object DialogResult
 		{
-			get { return FieldByName("dialogResult").Value; ; }
+			get { return FieldByName("dialogResult").Value; }
 			set { FieldByName("dialogResult").Value = value; }
 		}
 	}
@@ -97,7 +97,7 @@ namespace Quatevia.Network
 		}
 		public object Value
 		{
-			get { return FieldByName("value").Value; ; }
+			get { return FieldByName("value").Value; }
 			set { FieldByName("value").Value = value; }
 		}
 	}
@@ -135,7 +135,7 @@ namespace Quatevia.Network
 
 		public string SourceFilePath
 		{
-			get { return (string)FieldByName("sourceFilePath").Value; ; }
+			get { return (string)FieldByName("sourceFilePath").Value; }
 			set { FieldByName("sourceFilePath").Value = value; }
 		}
 		public bool IsMessage

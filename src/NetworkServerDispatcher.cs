@@ -528,7 +528,7 @@ namespace Quatevia.Network
 
 		static bool MemberInfoFilter(MemberInfo objMemberInfo, Object objSearch)
 		{
-			return objMemberInfo.Name.ToString().ToUpper().Equals(objSearch.ToString().ToUpper());
+			return objMemberInfo.Name.ToUpper().Equals(objSearch.ToString().ToUpper());
 		}
 	}
 }

@@ -107,7 +107,7 @@ namespace Quatevia.Network
                 }
                 else if (e.ReceivedData is NetworkMessageDialogAbort)
                 {
-                    dialog.Abort((e.ReceivedData as NetworkMessageDialogAbort).DialogException as Exception, false);
+                    dialog.Abort((e.ReceivedData as NetworkMessageDialogAbort).DialogException, false);
                 }
                 else if (e.ReceivedData is NetworkMessage)
                     dialog.Receive(e.ReceivedData as NetworkMessage);
