@@ -1072,13 +1072,13 @@ namespace Quatevia.Network
         protected override void Activate()
         {
             //Apro la socket per la connessione
-            IPEndPoint or = this.endPoint == null ? new IPEndPoint(IPAddress.Any, Constants.DefaultPort) : new IPEndPoint(endPoint.Address, endPoint.Port);
+            IPEndPoint bindEndPoint = this.endPoint == null ? new IPEndPoint(IPAddress.Any, Constants.DefaultPort) : new IPEndPoint(endPoint.Address, endPoint.Port);
             // An IPv4 TCP socket, so the endpoint's address must be IPv4; binding fails and the
             // crash reaches Listen otherwise.
             listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Binding happens on the listen thread; a failure such as a port in use propagates out
             // of InternalListen and becomes the crash exception.
-            listener.Bind(or);
+            listener.Bind(bindEndPoint);
         }
         /// <summary>
         /// Method that manage all internal operations of the listener

@@ -51,14 +51,14 @@ namespace Quatevia.Network
 			}
 		}
 
-		public void Abort(Exception ex, bool _isInitialor)
+		public void Abort(Exception ex, bool _isInitiator)
 		{
 			// The abort notice goes out only if the connection still exists and is connected, so
 			// aborting after a close does not write to a dead connection. Like the end notice, it
 			// is sent before the state lets a waiting caller go on.
 			try
 			{
-				if (_isInitialor)
+				if (_isInitiator)
 				{
 					NetworkConnection c = dispatcher.Listener.ConnectionById(connectionId);
 					if (c != null && c.Connected)
